@@ -1,14 +1,14 @@
 using Microsoft.Extensions.DependencyInjection;
 using Plugin.Component.WaferStation.Cfg;
-using SDM.EqpSemi.Devices;
-using SDM.EqpSemi.Models;
-using SDM.EqpSemi.Tracking;
-using SDM.Machine.Configuration;
-using SDM.Material.Abstractions;
-using SDM.Material.Commands;
-using SDM.Material.Models;
-using SDM.Plugin.SDK.Registration;
-using SDM.Core.Abstractions;
+using BRAVANIA.EqpSemi.Devices;
+using BRAVANIA.EqpSemi.Models;
+using BRAVANIA.EqpSemi.Tracking;
+using BRAVANIA.Machine.Configuration;
+using BRAVANIA.Material.Abstractions;
+using BRAVANIA.Material.Commands;
+using BRAVANIA.Material.Models;
+using BRAVANIA.Plugin.SDK.Registration;
+using BRAVANIA.Core.Abstractions;
 
 namespace Plugin.Component.WaferStation.Services;
 

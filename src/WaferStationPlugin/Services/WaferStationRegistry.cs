@@ -1,11 +1,11 @@
 using Microsoft.Extensions.DependencyInjection;
 using Plugin.Component.WaferStation.Cfg;
-using SDM.EqpSemi.Devices;
-using SDM.EqpSemi.Tracking;
-using SDM.Machine.Configuration;
-using SDM.Material.Abstractions;
-using SDM.Plugin.SDK.Registration;
-using SDM.Core.Abstractions;
+using BRAVANIA.EqpSemi.Devices;
+using BRAVANIA.EqpSemi.Tracking;
+using BRAVANIA.Machine.Configuration;
+using BRAVANIA.Material.Abstractions;
+using BRAVANIA.Plugin.SDK.Registration;
+using BRAVANIA.Core.Abstractions;
 
 namespace Plugin.Component.WaferStation.Services;
 

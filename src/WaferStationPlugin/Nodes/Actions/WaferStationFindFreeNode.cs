@@ -1,14 +1,14 @@
-using SDM.EqpSemi.Devices;
+using BRAVANIA.EqpSemi.Devices;
 using Plugin.Component.WaferStation.Services;
-using SDM.Flow.Abstractions;
-using SDM.Flow.Abstractions.Metadata;
-using SDM.Flow.Models;
-using SDM.Core.Abstractions;
+using BRAVANIA.Flow.Abstractions;
+using BRAVANIA.Flow.Abstractions.Metadata;
+using BRAVANIA.Flow.Models;
+using BRAVANIA.Core.Abstractions;
 
 namespace Plugin.Component.WaferStation.Nodes;
 
 /// <summary>查找第一个已确认的空闲槽位。</summary>
-[FlowNode("WaferStationFindFree", FlowNodeGroup.Station, "查找空槽位", Icon = "CarrierSlot", IconAsset = "NodeAction.png")]
+[FlowNode("WaferStationFindFree", FlowNodeGroup.WaferStation, "查找空槽位", Icon = "CarrierSlot", IconAsset = "NodeAction.png")]
 public sealed class WaferStationFindFreeNode : WaferStationNodeBase
 {
     public WaferStationFindFreeNode(ILogService? logger = null, IWaferStationRegistry? registry = null) : base(logger, registry)

@@ -1,9 +1,9 @@
-using SDM.EqpSemi.Devices;
+using BRAVANIA.EqpSemi.Devices;
 using Plugin.Component.WaferStation.Services;
-using SDM.Flow.Abstractions;
-using SDM.Flow.Abstractions.Metadata;
-using SDM.Flow.Models;
-using SDM.Core.Abstractions;
+using BRAVANIA.Flow.Abstractions;
+using BRAVANIA.Flow.Abstractions.Metadata;
+using BRAVANIA.Flow.Models;
+using BRAVANIA.Core.Abstractions;
 
 namespace Plugin.Component.WaferStation.Nodes;
 
