@@ -31,6 +31,14 @@ internal sealed class StationRig
         Context.SetVariable("evidence", Evidence());
     }
 
+    /// <summary>组装并完成 InitializeAsync。</summary>
+    public static async Task<StationRig> StartAsync(params string[] settings)
+    {
+        var rig = new StationRig(settings);
+        await rig.Registry.InitializeAsync(CancellationToken.None);
+        return rig;
+    }
+
     public static MaterialEvidence Evidence(string type = "SlotSensor") => new(type, "test", DateTimeOffset.UtcNow);
 
     public Task<FlowNodeResult> RunAsync(WaferStationNodeBase node) => node.ExecuteAsync(Context);
@@ -51,6 +59,15 @@ internal sealed class StationRig
         var carrier = new PositionRef(new PositionOwnerRef("Semi", "Carrier", "C1"), waferId, PositionKind.CarrierSlot);
         var registered = await Ledger.RegisterPositionAsync(new RegisterPositionCommand(new PositionDef(carrier, 1), Evidence(), OccupancyState.Empty));
         Assert.True((await Ledger.RecordOccupancyAsync(new RecordOccupancyCommand(carrier, [SemiRefs.Wafer(waferId)], registered.Value!.Version, Evidence()))).Succeeded);
+        return carrier;
+    }
+
+    /// <summary>确认槽位为空，把晶圆从自己的载具放入该槽位，返回载具槽位。</summary>
+    public async Task<PositionRef> LoadAsync(string stationId, int slot, string waferId)
+    {
+        Assert.True((await ConfirmEmptyAsync(stationId, slot)).Succeeded);
+        var carrier = await CarryAsync(waferId);
+        Assert.True((await PlacedAsync(stationId, slot, waferId)).Succeeded);
         return carrier;
     }
 
