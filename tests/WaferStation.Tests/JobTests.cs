@@ -7,12 +7,10 @@ namespace WaferStation.Tests;
 /// <summary>每个节点任务一个测试。</summary>
 public class JobTests
 {
-    private const string Loader = "Stations:0:StationId=LOAD1";
-
     [Fact]
     public async Task ConfirmEmpty_MakesUnknownSlotEmpty_ThenFindFreeGivesIt()
     {
-        var rig = await StationRig.StartAsync(Loader, "Stations:0:Capacity=2");
+        var rig = await StationRig.StartAsync(StationRig.Loader, "Stations:0:Capacity=2");
 
         Assert.True((await rig.ConfirmEmptyAsync("LOAD1", 2)).Succeeded);
         Assert.Equal(OccupancyState.Empty, (await rig.Ledger.GetOccupancyAsync(rig.Registry.Get("LOAD1").GetPosition(2)))?.State);
@@ -24,7 +22,7 @@ public class JobTests
     [Fact]
     public async Task Placed_MovesTrackedWaferFromCarrierIntoSlot_AndStationShowsIt()
     {
-        var rig = await StationRig.StartAsync(Loader);
+        var rig = await StationRig.StartAsync(StationRig.Loader);
         var station = rig.Registry.Get("LOAD1");
         await rig.ConfirmEmptyAsync("LOAD1", 1);
         var carrier = await rig.CarryAsync("W01");
@@ -41,7 +39,7 @@ public class JobTests
     [Fact]
     public async Task FindReadyAndWaitReady_WaitForCoolingOnCoolingStation_NotOnLoader()
     {
-        var rig = await StationRig.StartAsync(Loader, "Stations:1:StationId=COOL1", "Stations:1:Kind=Cooling", "Stations:1:CoolingSeconds=1");
+        var rig = await StationRig.StartAsync(StationRig.Loader, "Stations:1:StationId=COOL1", "Stations:1:Kind=Cooling", "Stations:1:CoolingSeconds=1");
         await rig.LoadAsync("LOAD1", 1, "W01");
         await rig.LoadAsync("COOL1", 1, "W02");
         WaferStationFindReadyNode FindReady(string stationId) => new(null, rig.Registry) { StationId = stationId, ResultVariable = stationId };
@@ -58,7 +56,7 @@ public class JobTests
     [Fact]
     public async Task Removed_SucceedsOnceLedgerMovedWaferToAnotherPositionOrOutOfAll()
     {
-        var rig = await StationRig.StartAsync(Loader, "Stations:0:Capacity=2");
+        var rig = await StationRig.StartAsync(StationRig.Loader, "Stations:0:Capacity=2");
         var station = rig.Registry.Get("LOAD1");
         var carrier = await rig.LoadAsync("LOAD1", 1, "W01");
         await rig.LoadAsync("LOAD1", 2, "W02");

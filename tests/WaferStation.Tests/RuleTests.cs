@@ -9,12 +9,10 @@ namespace WaferStation.Tests;
 /// <summary>节点任务所依赖的规则与错误路径。</summary>
 public class RuleTests
 {
-    private const string Loader = "Stations:0:StationId=LOAD1";
-
     [Fact]
     public async Task Evidence_MissingOrPositionCatalog_IsRefusedAndLedgerUnchanged()
     {
-        var rig = await StationRig.StartAsync(Loader);
+        var rig = await StationRig.StartAsync(StationRig.Loader);
         var position = rig.Registry.Get("LOAD1").GetPosition(1);
         await rig.CarryAsync("W01");
         foreach (var evidence in new object?[] { null, StationRig.Evidence("PositionCatalog") })
@@ -30,7 +28,7 @@ public class RuleTests
     [Fact]
     public async Task StationLookup_UnknownStationFails_SlotOutOfRangeAndUninitializedStationThrow()
     {
-        var rig = new StationRig(Loader);
+        var rig = new StationRig(StationRig.Loader);
         var station = rig.Registry.Get("LOAD1");
         await Assert.ThrowsAsync<InvalidOperationException>(() => station.FindFreeSlotAsync());
         await rig.Registry.InitializeAsync(CancellationToken.None);
@@ -43,7 +41,7 @@ public class RuleTests
     [Fact]
     public async Task Placement_RefusesUntrackedWaferAndOccupiedSlot_AndUnknownSlotsAreNotFree()
     {
-        var rig = await StationRig.StartAsync(Loader);
+        var rig = await StationRig.StartAsync(StationRig.Loader);
         Assert.Null(await rig.Registry.Get("LOAD1").FindFreeSlotAsync());
         Assert.StartsWith("MAT.REFERENCE.NOT_FOUND", (await rig.PlacedAsync("LOAD1", 1, "GHOST")).Message);
 
@@ -55,7 +53,7 @@ public class RuleTests
     [Fact]
     public async Task Removal_FailsWhileLedgerHoldsWaferInSlot_AndOccupiedSlotIsNotConfirmedEmpty()
     {
-        var rig = await StationRig.StartAsync(Loader);
+        var rig = await StationRig.StartAsync(StationRig.Loader);
         await rig.LoadAsync("LOAD1", 1, "W01");
 
         Assert.False((await rig.RemovedAsync("LOAD1", 1, "W01")).Succeeded);
@@ -98,7 +96,7 @@ public class RuleTests
     [Fact]
     public async Task WaitReady_TimeoutReturnsFailureNamingIt()
     {
-        var rig = await StationRig.StartAsync(Loader);
+        var rig = await StationRig.StartAsync(StationRig.Loader);
         var result = await rig.RunAsync(new WaferStationWaitReadyNode(null, rig.Registry) { StationId = "LOAD1", TimeoutSeconds = 1 });
         Assert.Contains("等待可取超时（1s）", result.Message);
     }

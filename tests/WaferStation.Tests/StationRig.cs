@@ -15,6 +15,9 @@ namespace WaferStation.Tests;
 /// <summary>按宿主方式组装注册表、账本与追踪服务，并以一个流程上下文运行节点。</summary>
 internal sealed class StationRig
 {
+    /// <summary>单槽位上料工位 LOAD1。</summary>
+    public const string Loader = "Stations:0:StationId=LOAD1";
+
     public InMemoryMaterialLedger Ledger { get; } = new();
     public WaferTrackingService Tracking { get; }
     public WaferStationRegistry Registry { get; }
